@@ -329,8 +329,8 @@ namespace JalviRel.DeviceInterface.LegacyController
         private void BeforePropertySet(object value, string sPropertyName)
         {
             //Invoke settings change events
-            JalviRel.DeviceInterface.LegacyController.Settings.ValidatingSettingEventArgs e;
-            e = new JalviRel.DeviceInterface.LegacyController.Settings.ValidatingSettingEventArgs(sPropertyName, value);
+            JalviRel.DeviceInterface.Settings.ValidatingSettingEventArgs e;
+            e = new JalviRel.DeviceInterface.Settings.ValidatingSettingEventArgs(sPropertyName, value);
             OnValidatingSetting(e);
 
             if (e.Cancel)
