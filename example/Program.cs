@@ -1,3 +1,4 @@
+// The example program: stands in for the host application (JalviRel's ModuLab), doing its part and no more.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
