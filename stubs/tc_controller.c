@@ -8,6 +8,7 @@
  * TC_Initialise reads the tolerances and the two check flags from the generated setting file's Name=value
  * lines; each TC_TemperatureIs moves Control, then Sample, half way towards the set point and returns
  * VB_TRUE when the checked temperatures are within their tolerances.
+ * The real DLLs export stdcall functions; on x86-64 and arm64 that is the C convention, as here.
  */
 #include <math.h>
 #include <stdio.h>

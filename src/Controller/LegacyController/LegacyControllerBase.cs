@@ -32,25 +32,25 @@ namespace JalviRel.DeviceInterface.LegacyController
             public Int16 MaxMsgSiz;				// Max error message size
         }
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate Int16 defTC_Identify(string Identity, StringBuilder Iam, Int16 IAmSize, out Int16 RangeMin, out Int16 RangeMax);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate void defTC_Initialise(ref vbInfo MyInfo, StringBuilder InstError, string InitFile);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate void defTC_Initialise_V2(string InitFile, StringBuilder InstError, Int16 MaxErrorLength);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate void defTC_SetPointTemperature(ref vbInfo MyInfo, StringBuilder InstError, float NewSetPoint);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate Int16 defTC_TemperatureIs(ref vbInfo MyInfo, StringBuilder InstError, out float CtlTemp, out float SmplTemp);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate void defTC_Terminate(ref vbInfo MyInfo, Int16 HeaterOff, StringBuilder InstError);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate void defTC_Terminate_V2(Int16 HeaterOff, StringBuilder InstError, Int16 MaxErrorLength);
         #endregion Type Definations
 
