@@ -192,7 +192,7 @@ namespace JalviRel.DeviceInterface.LegacyController
         }
 
 
-        double m_bStabSampleTolerance = 3.0;
+        double m_dStabSampleTolerance = 3.0;
         /// <summary>
         /// The number of degrees the sample temperature can be away from target and still be considered stable
         /// Typically 2K.
@@ -204,19 +204,19 @@ namespace JalviRel.DeviceInterface.LegacyController
         { 
             get 
             {
-                return m_bStabSampleTolerance;
+                return m_dStabSampleTolerance;
             } 
             set 
             {
                 const string sPropertyName = "StabSampleTolerance";
                 BeforePropertySet(value, sPropertyName);
-                m_bStabSampleTolerance = value; 
+                m_dStabSampleTolerance = value; 
                 AfterPropertySet(sPropertyName);
             } 
         }
 
 
-        double m_bStabControlTolerance = 1.0;
+        double m_dStabControlTolerance = 1.0;
         /// <summary>
         /// The number of degrees the control temperature can be away from target and still be considered stable
         /// Typically 2K.
@@ -229,19 +229,19 @@ namespace JalviRel.DeviceInterface.LegacyController
         { 
             get 
             {
-                return m_bStabControlTolerance;
+                return m_dStabControlTolerance;
             } 
             set 
             {
                 const string sPropertyName = "StabControlTolerance";
                 BeforePropertySet(value, sPropertyName);
-                m_bStabControlTolerance = value; 
+                m_dStabControlTolerance = value; 
                 AfterPropertySet(sPropertyName);
             } 
         }
 
 
-        double m_bStabSD = 0.5;
+        double m_dStabSD = 0.5;
         /// <summary>
         /// The standard deviation value for the temperature variation.
         /// Typically only 0.5 or less.
@@ -253,13 +253,13 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             get 
             {
-                return m_bStabSD;
+                return m_dStabSD;
             }
             set 
             {
                 const string sPropertyName = "StabSD";
                 BeforePropertySet(value, sPropertyName);
-                m_bStabSD = value; 
+                m_dStabSD = value; 
                 AfterPropertySet(sPropertyName);
             }
         }

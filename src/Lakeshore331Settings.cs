@@ -172,14 +172,14 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             get
             {
-                return m_bStabSampleTolerance;
+                return m_dStabSampleTolerance;
             }
 
             set
             {
                 string sPropertyName = "StabSampleTolerance";
                 this.BeforePropertySet(value, sPropertyName);
-                m_bStabSampleTolerance = value;
+                m_dStabSampleTolerance = value;
                 this.AfterPropertySet(sPropertyName);
             }
         }
@@ -197,14 +197,14 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             get
             {
-                return m_bStabControlTolerance;
+                return m_dStabControlTolerance;
             }
 
             set
             {
                 string sPropertyName = "StabControlTolerance";
                 this.BeforePropertySet(value, sPropertyName);
-                m_bStabControlTolerance = value;
+                m_dStabControlTolerance = value;
                 this.AfterPropertySet(sPropertyName);
             }
         }
@@ -222,14 +222,14 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             get
             {
-                return m_bStabSD;
+                return m_dStabSD;
             }
 
             set
             {
                 string sPropertyName = "StabSD";
                 this.BeforePropertySet(value, sPropertyName);
-                m_bStabSD = value;
+                m_dStabSD = value;
                 this.AfterPropertySet(sPropertyName);
             }
         }
@@ -290,9 +290,9 @@ namespace JalviRel.DeviceInterface.LegacyController
         private bool m_bStabSampleTarget = true;
         private bool m_bStabControlTarget = true;  
         private int m_nStabPeriod = 20; 
-        private double m_bStabSampleTolerance = 3;
-        private double m_bStabControlTolerance = 1;
-        private double m_bStabSD = 0.5;
+        private double m_dStabSampleTolerance = 3;
+        private double m_dStabControlTolerance = 1;
+        private double m_dStabSD = 0.5;
         private int m_nStabTimeout = 30;
         #endregion
     }
