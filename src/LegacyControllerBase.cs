@@ -361,7 +361,7 @@ namespace JalviRel.DeviceInterface.LegacyController
 		protected object lockDll = new object();
         IntPtr m_pDll = IntPtr.Zero;
 
-        protected virtual void LoadDll(bool vesrion2)
+        protected virtual void LoadDll(bool version2)
         {
             lock (lockDll)
             {
@@ -373,7 +373,7 @@ namespace JalviRel.DeviceInterface.LegacyController
                 this.delTC_Identify = (defTC_Identify)this.CreateDelegate("_TC_Identify@20", typeof(defTC_Identify));
                 this.delTC_SetPointTemperature = (defTC_SetPointTemperature)this.CreateDelegate("_TC_SetPointTemperature@12", typeof(defTC_SetPointTemperature));
                 this.delTC_TemperatureIs = (defTC_TemperatureIs)this.CreateDelegate("_TC_TemperatureIs@16", typeof(defTC_TemperatureIs));
-                if (vesrion2)
+                if (version2)
                 {
                     this.delTC_Initialise = null;
                     this.delTC_Terminate = null;
@@ -501,16 +501,16 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             lock (lockDll)
             {
-                StringBuilder tmp = new StringBuilder(256);
+                StringBuilder response = new StringBuilder(256);
                 if (this.delTC_SetPointTemperature == null)
                 {
                     throw new DeviceErrorException("TC_SetPointTemperature function not mapped");
                 }
-                this.delTC_SetPointTemperature(ref m_InfoBlock, tmp, newSetPoint);
-                if (tmp.Length > 0)
+                this.delTC_SetPointTemperature(ref m_InfoBlock, response, newSetPoint);
+                if (response.Length > 0)
                 {
-                    Console.WriteLine(string.Format("TC_SetPointTemperature failed :{0}", tmp));
-                    throw new DeviceUserMsgException(tmp.ToString());
+                    Console.WriteLine(string.Format("TC_SetPointTemperature failed :{0}", response));
+                    throw new DeviceUserMsgException(response.ToString());
                 }
             }
         }
@@ -519,17 +519,17 @@ namespace JalviRel.DeviceInterface.LegacyController
             bool retVal = false;
             lock (lockDll)
             {
-                StringBuilder tmp = new StringBuilder(256);
+                StringBuilder response = new StringBuilder(256);
                 if (this.delTC_TemperatureIs == null)
                 {
                     throw new DeviceErrorException("TC_TemperatureIs function not mapped");
                 }
-                Int16 temp = this.delTC_TemperatureIs(ref m_InfoBlock, tmp, out control, out sample);
-                if (tmp.Length > 0)
+                Int16 result = this.delTC_TemperatureIs(ref m_InfoBlock, response, out control, out sample);
+                if (response.Length > 0)
                 {
-                    throw new DeviceUserMsgException(tmp.ToString());
+                    throw new DeviceUserMsgException(response.ToString());
                 }
-                retVal = (temp == VB_TRUE);
+                retVal = (result == VB_TRUE);
             }
             return retVal;
         }
@@ -537,23 +537,23 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             lock (lockDll)
             {
-                StringBuilder tmp = new StringBuilder(256);
+                StringBuilder response = new StringBuilder(256);
                 Int16 HeatOff = (heaterOff) ? VB_TRUE : VB_FALSE;
                 if (delTC_Terminate != null)
                 {
-                    delTC_Terminate(ref m_InfoBlock, HeatOff, tmp);
+                    delTC_Terminate(ref m_InfoBlock, HeatOff, response);
                 }
                 else if (delTC_Terminate_V2 != null)
                 {
-                    this.delTC_Terminate_V2(HeatOff, tmp, (Int16)tmp.Capacity);
+                    this.delTC_Terminate_V2(HeatOff, response, (Int16)response.Capacity);
                 }
                 else
                 {
                     throw new DeviceErrorException("TC_Terminate function not mapped");
                 }
-                if (tmp.Length > 0)
+                if (response.Length > 0)
                 {
-                    throw new DeviceErrorException(tmp.ToString());
+                    throw new DeviceErrorException(response.ToString());
                 }
             }
         }
