@@ -449,9 +449,7 @@ namespace JalviRel.DeviceInterface.LegacyController
                 }
                 catch (Exception ex)
                 {
-                    StringBuilder sb = new StringBuilder();
-                    sb.Append("The Dll could not be loaded");
-                    throw new DeviceErrorException(sb.ToString(), ex);
+                    throw new DeviceErrorException("The Dll could not be loaded", ex);
                 }
             }
             return retVal;
@@ -483,9 +481,7 @@ namespace JalviRel.DeviceInterface.LegacyController
                 {
                     throw new DeviceErrorException("TC_Initialise function not mapped");
                 }
-                const string functionName = "TC_Initialise";
-                string errorMessage = response.ToString();
-                CheckError(functionName, errorMessage);
+                CheckError("TC_Initialise", response.ToString());
             }
         }
         private void CheckError(string functionName, string errorMessage)
@@ -493,7 +489,7 @@ namespace JalviRel.DeviceInterface.LegacyController
             if (errorMessage.Length > 0)
             {
                 Console.WriteLine(string.Format("{0} failed :{1}", functionName, errorMessage));
-                throw new DeviceUserMsgException(errorMessage.ToString());
+                throw new DeviceUserMsgException(errorMessage);
             }
         }
 
