@@ -52,7 +52,7 @@ namespace JalviRel.DeviceInterface.LegacyController
                 TemperatureValues.Add("Sample", 300);
                 TemperatureValues.Add("Control", 300);
 
-                Parameter temperature = new Parameter("Temperature", "K", (float)HeaterMin, (float)HeaterMax, TemperatureValues);
+                Parameter temperature = new Parameter("Temperature", "K", HeaterMin, HeaterMax, TemperatureValues);
                 temperature.SetPoint = 300;
                 EditableParameters.Add(temperature);
 
@@ -193,8 +193,8 @@ namespace JalviRel.DeviceInterface.LegacyController
 
             lock (temperature)
             {
-                m_TemperatureValues["Sample"] = (double)Sample;
-                m_TemperatureValues["Control"] = (double)Control;
+                m_TemperatureValues["Sample"] = Sample;
+                m_TemperatureValues["Control"] = Control;
 
                 // check if the set point has changed since the temerature getter was invoked
                 bool bSetPointHasChanged = oldSetPoint != temperature.SetPoint;

@@ -189,8 +189,8 @@ namespace JalviRel.DeviceInterface.LegacyController
 
             lock (temp)
             {
-                this.m_TemperatureValues["Sample"] = (double)fSample;
-                this.m_TemperatureValues["Control"] = (double)fControl;
+                this.m_TemperatureValues["Sample"] = fSample;
+                this.m_TemperatureValues["Control"] = fControl;
 
                 if (bAtSetPoint && !(temp.IsAtSetPoint))
                 {
