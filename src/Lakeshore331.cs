@@ -81,10 +81,10 @@ namespace JalviRel.DeviceInterface.LegacyController
         {
             try
             {
-                Parameter temp = sender as Parameter;
-                if (temp != null)
+                Parameter param = sender as Parameter;
+                if (param != null)
                 {
-                    TC_SetPointTemperature((float)(temp.SetPoint));
+                    TC_SetPointTemperature((float)(param.SetPoint));
                     //Clear Current readings to prevent event being called 
                     Interlocked.Exchange(ref m_nSetPointReachedCount, 0);
                 }
@@ -185,19 +185,19 @@ namespace JalviRel.DeviceInterface.LegacyController
             bool bAtSetPoint = this.TC_TemperatureIs(out fControl, out fSample);
             bool bSetPointReached = false;
 
-            Parameter temp = this.EditableParameters[0];
+            Parameter temperature = this.EditableParameters[0];
 
-            lock (temp)
+            lock (temperature)
             {
                 this.m_TemperatureValues["Sample"] = fSample;
                 this.m_TemperatureValues["Control"] = fControl;
 
-                if (bAtSetPoint && !(temp.IsAtSetPoint))
+                if (bAtSetPoint && !(temperature.IsAtSetPoint))
                 {
                     Interlocked.Increment(ref m_nSetPointReachedCount);
                     if (this.m_nSetPointReachedCount > 3)
                     {
-                        temp.SetPointHasNowBeenReached();
+                        temperature.SetPointHasNowBeenReached();
                         bSetPointReached = true;
                     }
                 }
